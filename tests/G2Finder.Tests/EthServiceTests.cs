@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
@@ -5,84 +6,67 @@ using Xunit;
 
 namespace G2Finder.Tests
 {
-    public class EthServiceTests
+    public class EthServiceTests : IDisposable
     {
+        private readonly EthService mService = new EthService();
+
+        public void Dispose()
+        {
+            mService.CloseAdapters();
+        }
+
         [Fact]
         public void UdpAnswerToTheQueryListsTheDevice()
         {
-            EthService service = new EthService();
             List<int> listSizes = new List<int>();
-            service.OnDeviceListChanged += () => { lock (listSizes) listSizes.Add(service.DeviceList.Count); };
-            try
-            {
-                IPEndPoint finder = Device.WaitForQuery();
-                Device.Answer(finder, "127.0.0.2", Device.G2Answer("00:11:22:33:44:55", "G2 bench", "4.1.2"));
+            mService.OnDeviceListChanged += () => { lock (listSizes) listSizes.Add(mService.DeviceList.Count); };
+            IPEndPoint finder = Device.WaitForQuery();
+            Device.Answer(finder, "127.0.0.2", Device.G2Answer("00:11:22:33:44:55", "G2 bench", "4.1.2"));
 
-                Device.WaitFor(() => { lock (listSizes) return listSizes.Contains(1); });
-                DeviceInfo di = Assert.Single(service.DeviceList);
-                Assert.Equal(IPAddress.Parse("127.0.0.2"), di.mIPAddress);
-                Assert.Equal("G2 bench", di.mName);
-                Assert.Equal("4.1.2", di.mVersion);
-                Assert.Equal("00:11:22:33:44:55", di.mMacAddress);
-                Assert.Equal(finder.Address, di.mAdapterInfo.mAdapterIPAddress);
-            }
-            finally
-            {
-                service.CloseAdapters();
-            }
+            Device.WaitFor(() => { lock (listSizes) return listSizes.Contains(1); });
+            DeviceInfo di = Assert.Single(mService.DeviceList);
+            Assert.Equal(IPAddress.Parse("127.0.0.2"), di.mIPAddress);
+            Assert.Equal("G2 bench", di.mName);
+            Assert.Equal("4.1.2", di.mVersion);
+            Assert.Equal("00:11:22:33:44:55", di.mMacAddress);
+            Assert.Equal(finder.Address, di.mAdapterInfo.mAdapterIPAddress);
         }
 
         [Fact]
         public void VisionBoxConnectingByTcpIsListed()
         {
-            EthService service = new EthService();
-            try
-            {
-                IPEndPoint finder = Device.WaitForQuery();
-                Device.Connect(finder, "127.0.0.3", "<ServerInfo><EthernetCard><MacAddressHi>0A0B0C</MacAddressHi>"
-                    + "<MacAddressLo>0D0E0F</MacAddressLo></EthernetCard><FriendlyName>Vision box</FriendlyName>"
-                    + "<ServerType>Vision</ServerType><BoxVersion>2.0</BoxVersion></ServerInfo>");
+            IPEndPoint finder = Device.WaitForQuery();
+            Device.Connect(finder, "127.0.0.3", "<ServerInfo><EthernetCard><MacAddressHi>0A0B0C</MacAddressHi>"
+                + "<MacAddressLo>0D0E0F</MacAddressLo></EthernetCard><FriendlyName>Vision box</FriendlyName>"
+                + "<ServerType>Vision</ServerType><BoxVersion>2.0</BoxVersion></ServerInfo>");
 
-                Device.WaitFor(() => service.DeviceList.Count == 1);
-                DeviceInfo di = service.DeviceList[0];
-                Assert.Equal(IPAddress.Parse("127.0.0.3"), di.mIPAddress);
-                Assert.Equal("0A0B0C0D0E0F", di.mMacAddress);
-                Assert.Equal("Vision box", di.mName);
-                Assert.Equal("Vision 2.0", di.mVersion);
-            }
-            finally
-            {
-                service.CloseAdapters();
-            }
+            Device.WaitFor(() => mService.DeviceList.Count == 1);
+            DeviceInfo di = mService.DeviceList[0];
+            Assert.Equal(IPAddress.Parse("127.0.0.3"), di.mIPAddress);
+            Assert.Equal("0A0B0C0D0E0F", di.mMacAddress);
+            Assert.Equal("Vision box", di.mName);
+            Assert.Equal("Vision 2.0", di.mVersion);
         }
 
         [Fact]
         public void OneEntryPerMacAddressAndMalformedAnswersAddNothing()
         {
-            EthService service = new EthService();
-            try
-            {
-                IPEndPoint finder = Device.WaitForQuery();
-                Device.Answer(finder, "127.0.0.2", Device.G2Answer("M1", "bench", "1.0"));
-                Device.WaitFor(() => service.DeviceList.Count == 1);
+            IPEndPoint finder = Device.WaitForQuery();
+            Device.Answer(finder, "127.0.0.2", Device.G2Answer("M1", "bench", "1.0"));
+            Device.WaitFor(() => mService.DeviceList.Count == 1);
 
-                Device.Answer(finder, "127.0.0.2", Device.G2Answer("M1", "bench", "1.0"));
-                Device.Answer(finder, "127.0.0.4", "<ServerInfo><ServerType FriendlyName=\"no mac\" ProductVersion=\"1\"/></ServerInfo>");
-                Device.Answer(finder, "127.0.0.4", "<ServerInfo><ServerType MacAddress=\"M9\"></ServerInfo>");
-                Device.Answer(finder, "127.0.0.5", Device.G2Answer("M2", "second", "2.0"));
-                Device.WaitFor(() => service.DeviceList.Any(d => d.mMacAddress == "M2"));
-                Assert.Equal(new[] { "M1", "M2" }, service.DeviceList.Select(d => d.mMacAddress));
+            Device.Answer(finder, "127.0.0.2", Device.G2Answer("M1", "bench", "1.0"));
+            Device.Answer(finder, "127.0.0.4", "<ServerInfo><ServerType FriendlyName=\"no mac\" ProductVersion=\"1\"/></ServerInfo>");
+            Device.Answer(finder, "127.0.0.4", "<ServerInfo><ServerType MacAddress=\"M9\"></ServerInfo>");
+            Device.Answer(finder, "127.0.0.5", Device.G2Answer("M2", "second", "2.0"));
+            Device.WaitFor(() => mService.DeviceList.Any(d => d.mMacAddress == "M2"));
+            Assert.Equal(new[] { "M1", "M2" }, mService.DeviceList.Select(d => d.mMacAddress));
 
-                Device.Answer(finder, "127.0.0.6", Device.G2Answer("M1", "moved", "1.1"));
-                Device.WaitFor(() => service.DeviceList[0].mIPAddress.Equals(IPAddress.Parse("127.0.0.6")));
-                Assert.Equal(2, service.DeviceList.Count);
-                Assert.Equal("moved", service.DeviceList[0].mName);
-                Assert.Equal("1.1", service.DeviceList[0].mVersion);
-            }
-            finally
-            {
-                service.CloseAdapters();
-            }
+            Device.Answer(finder, "127.0.0.6", Device.G2Answer("M1", "moved", "1.1"));
+            Device.WaitFor(() => mService.DeviceList[0].mIPAddress.Equals(IPAddress.Parse("127.0.0.6")));
+            Assert.Equal(2, mService.DeviceList.Count);
+            Assert.Equal("moved", mService.DeviceList[0].mName);
+            Assert.Equal("1.1", mService.DeviceList[0].mVersion);
         }
     }
 }

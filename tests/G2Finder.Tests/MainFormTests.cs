@@ -25,9 +25,9 @@ namespace G2Finder.Tests
             Environment.ExitCode = 0;
         }
 
-        private Button ButtonOf(string text)
+        private static Button ButtonOf(Form form, string text)
         {
-            return mForm.Controls.OfType<Button>().Single(b => b.Text == text);
+            return form.Controls.OfType<Button>().Single(b => b.Text == text);
         }
 
         private void ShowsRows(int count)
@@ -50,7 +50,7 @@ namespace G2Finder.Tests
                 mView.Items[0].SubItems.Cast<ListViewItem.ListViewSubItem>().Take(3).Select(s => s.Text));
 
             mView.Items[0].Selected = true;
-            ButtonOf("OK").PerformClick();
+            ButtonOf(mForm, "OK").PerformClick();
             Assert.Equal((127 << 24) | 2, Environment.ExitCode);
             Assert.True(mForm.IsDisposed);
         }
@@ -61,7 +61,7 @@ namespace G2Finder.Tests
             AnswerQuery();
             ShowsRows(1);
 
-            ButtonOf("Refresh").PerformClick();
+            ButtonOf(mForm, "Refresh").PerformClick();
             ShowsRows(0);
             AnswerQuery();
             ShowsRows(1);
@@ -72,14 +72,14 @@ namespace G2Finder.Tests
         {
             Device.WaitForQuery(); // its service has started, so closing the form stops it
             Environment.ExitCode = 1;
-            ButtonOf("OK").PerformClick();
+            ButtonOf(mForm, "OK").PerformClick();
             Assert.Equal(0, Environment.ExitCode);
             Assert.True(mForm.IsDisposed);
 
             MainForm other = new MainForm();
             other.Show();
             Device.WaitForQuery();
-            other.Controls.OfType<Button>().Single(b => b.Text == "Cancel").PerformClick();
+            ButtonOf(other, "Cancel").PerformClick();
             Assert.Equal(0, Environment.ExitCode);
             Assert.True(other.IsDisposed);
         }
