@@ -80,7 +80,9 @@ namespace G2Finder
             if (bReset)
             {
                 SetupAdapters();
-                mDeviceList.Clear();
+                mAdapterCnt = 0;
+                lock (mDeviceList)
+                    mDeviceList.Clear();
                 if (OnDeviceListChanged != null)
                     OnDeviceListChanged();
             }
@@ -97,6 +99,8 @@ namespace G2Finder
                         ai.mUdpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                         ai.mUdpSocket.Bind(ai.mUdpIPEndPoint);
                         ai.mUdpSocketOpen = true;
+                        EndPoint tempRemote = ai.mUdpIPEndPoint;
+                        ai.mUdpSocket.BeginReceiveFrom(ai.mBuffer, 0, ai.mBuffer.Length, SocketFlags.None, ref tempRemote, new AsyncCallback(UdpReceiveCallback), ai);
                     }
                     catch (Exception ex)
                     {
@@ -143,8 +147,6 @@ namespace G2Finder
                         sendBytes = Encoding.ASCII.GetBytes(sendString);
 
                         ai.mUdpSocket.SendTo(sendBytes, sendBytes.Length, SocketFlags.None, remote);
-                        EndPoint tempRemote = ai.mUdpIPEndPoint;
-                        ai.mUdpSocket.BeginReceiveFrom(ai.mBuffer, 0, ai.mBuffer.Length, SocketFlags.None, ref tempRemote, new AsyncCallback(UdpReceiveCallback), ai);
                     }
                     catch (Exception ex)
                     {
@@ -262,6 +264,7 @@ namespace G2Finder
                             catch (XmlException)
                             {
                             }
+                            lock (mDeviceList)
                             if (di != null && di.mName != string.Empty)
                             {
                                 di.mIPAddress = ((IPEndPoint)ep).Address;
@@ -360,6 +363,7 @@ namespace G2Finder
                             catch (XmlException)
                             {
                             }
+                            lock (mDeviceList)
                             if (di != null && di.mName != string.Empty)
                             {
                                 di.mIPAddress = ((IPEndPoint)client.RemoteEndPoint).Address;

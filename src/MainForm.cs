@@ -36,6 +36,7 @@ namespace G2Finder
             if (slvItems.Count == 1)
             {
                 DeviceInfo selectedDevice = null;
+                lock (mEthService.DeviceList)
                 foreach (DeviceInfo di in mEthService.DeviceList)
                 {
                     if (di.mIPAddress.ToString().Equals(slvItems[0].Text))
@@ -80,6 +81,7 @@ namespace G2Finder
             mbNewList = false;
 
             mDeviceView.Items.Clear();
+            lock (mEthService.DeviceList)
             foreach (DeviceInfo di in mEthService.DeviceList)
             {
                 ListViewItem lvi = new ListViewItem(di.mIPAddress.ToString(), 0);

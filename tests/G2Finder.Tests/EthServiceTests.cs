@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Xunit;
 
 namespace G2Finder.Tests
@@ -67,6 +68,52 @@ namespace G2Finder.Tests
             Assert.Equal(2, mService.DeviceList.Count);
             Assert.Equal("moved", mService.DeviceList[0].mName);
             Assert.Equal("1.1", mService.DeviceList[0].mVersion);
+        }
+
+        [Fact]
+        public void AnswersArrivingTogetherAreEachListedFromTheirOwnAddress()
+        {
+            IPEndPoint finder = null;
+            for (int cycle = 0; cycle < 3; cycle++) // several scan cycles pass before the answers come
+                finder = Device.WaitForQuery();
+            for (int i = 10; i < 210; i++)
+                Device.Answer(finder, "127.0.0." + i, Device.G2Answer("M" + i, "bench " + i, "1.0"));
+
+            Device.WaitFor(() => mService.DeviceList.Count == 200);
+            foreach (DeviceInfo di in mService.DeviceList)
+                Assert.Equal("127.0.0." + di.mMacAddress.Substring(1), di.mIPAddress.ToString());
+        }
+
+        [Fact]
+        public void AnswersWaitWhileTheListIsReadUnderItsLock()
+        {
+            IPEndPoint finder = Device.WaitForQuery();
+            lock (mService.DeviceList)
+            {
+                Device.Answer(finder, "127.0.0.2", Device.G2Answer("M1", "bench", "1.0"));
+                Device.Connect(finder, "127.0.0.3", "<ServerInfo><EthernetCard><MacAddressHi>M2</MacAddressHi>"
+                    + "</EthernetCard><FriendlyName>Vision box</FriendlyName></ServerInfo>");
+                Thread.Sleep(300);
+                Assert.Empty(mService.DeviceList);
+            }
+            Device.WaitFor(() => mService.DeviceList.Count == 2);
+        }
+
+        [Fact]
+        public void ScanningGoesOnWhenARefreshFindsFewerAdapters()
+        {
+            Device.WaitForQuery();
+            AdapterInfo gone = new AdapterInfo();
+            gone.mAdapterIPAddress = IPAddress.Parse("127.0.0.9");
+            gone.mAdapterIPBroadcast = IPAddress.Broadcast;
+            mService.AdapterList.Add(gone);
+            while (!Device.WaitForQuery().Address.Equals(IPAddress.Loopback)) // until the first of two adapters is scanned
+            {
+            }
+            Thread.Sleep(100);
+
+            mService.Scan(true); // finds the one adapter this machine has
+            Device.WaitForQuery();
         }
     }
 }
