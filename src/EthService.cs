@@ -158,8 +158,8 @@ namespace G2Finder
                 {
                     try
                     {
-                        int visionTimeout = 5000;
-                        ai.mTcpSocket.BeginAccept(visionTimeout, new AsyncCallback(TcpAcceptReceiveCallback), ai);
+                        int visionReceiveSize = 5000;
+                        ai.mTcpSocket.BeginAccept(visionReceiveSize, new AsyncCallback(TcpAcceptReceiveCallback), ai);
                     }
                     catch (Exception ex)
                     {
