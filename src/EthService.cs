@@ -114,8 +114,7 @@ namespace G2Finder
                     {
                         if (mbVerbose)
                             Console.WriteLine("Open adapter: " + ai.mAdapterIPAddress.ToString());
-                        IPAddress localAdd = ai.mAdapterIPAddress;
-                        ai.mTcpIPEndPoint = new IPEndPoint(localAdd, mPort);
+                        ai.mTcpIPEndPoint = new IPEndPoint(ai.mAdapterIPAddress, mPort);
                         ai.mTcpSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                         ai.mTcpSocket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                         ai.mTcpSocket.Bind(ai.mTcpIPEndPoint);
@@ -142,9 +141,8 @@ namespace G2Finder
                             remote = new IPEndPoint(IPAddress.Broadcast, mPort);
                         }
 
-                        Byte[] sendBytes = new Byte[1024];
                         string sendString = "OptoLyzer4MOST SL" + '\0' + "ReplyViaBroadcast" + '\0';
-                        sendBytes = Encoding.ASCII.GetBytes(sendString);
+                        Byte[] sendBytes = Encoding.ASCII.GetBytes(sendString);
 
                         ai.mUdpSocket.SendTo(sendBytes, sendBytes.Length, SocketFlags.None, remote);
                     }
@@ -185,8 +183,7 @@ namespace G2Finder
             try
             {
                 string hostName = Dns.GetHostName();
-                IPHostEntry host;
-                host = Dns.GetHostEntry(hostName);
+                IPHostEntry host = Dns.GetHostEntry(hostName);
                 if (host == null)
                     return;
                 foreach (IPAddress ip in host.AddressList)
@@ -229,8 +226,7 @@ namespace G2Finder
                 AdapterInfo ai = (AdapterInfo)ar.AsyncState;
                 if (ai.mUdpSocketOpen && ai.mUdpSocket != null)
                 {
-                    IPEndPoint remote = new IPEndPoint(IPAddress.Any, 0);
-                    EndPoint ep = remote;
+                    EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
                     int cnt = ai.mUdpSocket.EndReceiveFrom(ar, ref ep);
                     if (cnt > 0)
                     {
