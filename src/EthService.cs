@@ -265,15 +265,15 @@ namespace G2Finder
                             {
                                 di.mIPAddress = ((IPEndPoint)ep).Address;
                                 bool bAddIt = false;
-                                foreach (DeviceInfo disav in mDeviceList)
+                                foreach (DeviceInfo listedDevice in mDeviceList)
                                 {
-                                    if (disav.mMacAddress.Equals(di.mMacAddress))
+                                    if (listedDevice.mMacAddress.Equals(di.mMacAddress))
                                     {
-                                        if (!disav.mIPAddress.Equals(di.mIPAddress))
+                                        if (!listedDevice.mIPAddress.Equals(di.mIPAddress))
                                         {
-                                            disav.mIPAddress = di.mIPAddress;
-                                            disav.mName = di.mName;
-                                            disav.mVersion = di.mVersion;
+                                            listedDevice.mIPAddress = di.mIPAddress;
+                                            listedDevice.mName = di.mName;
+                                            listedDevice.mVersion = di.mVersion;
                                             bUpdate = true;
                                         }
                                         bAddIt = true;
@@ -288,8 +288,8 @@ namespace G2Finder
                         }
                     }
 
-                    EndPoint temRemote = ai.mUdpIPEndPoint;
-                    ai.mUdpSocket.BeginReceiveFrom(ai.mBuffer, 0, ai.mBuffer.Length, SocketFlags.None, ref temRemote, new AsyncCallback(UdpReceiveCallback), ai);
+                    EndPoint tempRemote = ai.mUdpIPEndPoint;
+                    ai.mUdpSocket.BeginReceiveFrom(ai.mBuffer, 0, ai.mBuffer.Length, SocketFlags.None, ref tempRemote, new AsyncCallback(UdpReceiveCallback), ai);
                 }
             }
             catch (Exception)
@@ -364,15 +364,15 @@ namespace G2Finder
                             {
                                 di.mIPAddress = ((IPEndPoint)client.RemoteEndPoint).Address;
                                 bool bAddIt = false;
-                                foreach (DeviceInfo disav in mDeviceList)
+                                foreach (DeviceInfo listedDevice in mDeviceList)
                                 {
-                                    if (disav.mMacAddress.Equals(di.mMacAddress))
+                                    if (listedDevice.mMacAddress.Equals(di.mMacAddress))
                                     {
-                                        if (!disav.mIPAddress.Equals(di.mIPAddress))
+                                        if (!listedDevice.mIPAddress.Equals(di.mIPAddress))
                                         {
-                                            disav.mIPAddress = di.mIPAddress;
-                                            disav.mName = di.mName;
-                                            disav.mVersion = di.mVersion;
+                                            listedDevice.mIPAddress = di.mIPAddress;
+                                            listedDevice.mName = di.mName;
+                                            listedDevice.mVersion = di.mVersion;
                                             bUpdate = true;
                                         }
                                         bAddIt = true;
